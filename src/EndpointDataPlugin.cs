@@ -165,7 +165,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.EndpointData
             // Need to register as a data provider with the DataCollector
             // to receive GetTelemetryData being called by the DataCollector
             //
-            GetDataCollector().AddProvider(this);
+            GetDataCollector()?.AddProvider(this);
 
             // Register the data source
             //

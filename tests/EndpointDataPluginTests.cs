@@ -27,6 +27,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.EndpointData.Tests
          public string OperatingSystemGeoLocation() => "Ireland";
       }
 
+      private class AgentWithoutCollector : IAgent
+      {
+         public PolicyProxy PolicyProxy => null;
+         public DataSourceAggregator DataAggregator { get; } = new DataSourceAggregator();
+         public DataCollector DataCollector => null;
+      }
+
       private static EndpointDataInfo NewInfo()
       {
          var fake = new FakeEndpoint();
@@ -70,6 +77,18 @@ namespace Torritix.TrustedDevice.Agent.Plugin.EndpointData.Tests
          Assert.Equal(ManagerState.Stopped, plugin.CurrentManagerState);
          Assert.Empty(agent.DataCollector.Providers);
          Assert.Empty(agent.DataAggregator.Sources);
+      }
+
+      [Fact]
+      public void DelayedStart_WithoutDataCollector_StillPublishesToTheAggregator()
+      {
+         var agent = new AgentWithoutCollector();
+         var plugin = new EndpointDataPlugin(agent, NewInfo(), null);
+
+         plugin.DelayedStartupNotification();
+
+         Assert.True(SpinWait.SpinUntil(() => agent.DataAggregator.Sent.Count > 0, TimeSpan.FromSeconds(30)));
+         plugin.StopPlugin();
       }
 
       [Theory]
